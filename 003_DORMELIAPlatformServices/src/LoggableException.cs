@@ -9,6 +9,7 @@ using Common.Logging;
 
 namespace DORMELIA.PlatformServices
 {
+    [Serializable]
     public class LoggableException : Exception
     {
         public string UserMessage { get; set; }
@@ -47,6 +48,12 @@ namespace DORMELIA.PlatformServices
             : base(message, innerException)
         {
             UserMessage = userMessage;
+        }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue("UserMessage", UserMessage);
         }
 
         public void Log(ILog logger)
