@@ -21,6 +21,7 @@ namespace Security.Tests
             public string Subject { get; set; }
             public int Serial { get; set; }
             public Issuer Issuer { get; set; }
+            public DateTime Issued { get; set; }
         }
 
         private static readonly Certificate[] Certificates =
@@ -48,6 +49,19 @@ namespace Security.Tests
 
             var descending = Certificates.BuildSorts(new[] { Sort("Issuer..Name.", SortDirection.Descending), Sort("Subject", SortDirection.Ascending) });
             Assert.Equal(new[] { "mail", "vpn", "ftp", "www" }, descending.Select(c => c.Subject));
+        }
+
+        [Fact]
+        public void BuildSorts_ReadsValueTypeSegmentsAndKeysPastANullSegment()
+        {
+            var certificates = new[]
+            {
+                new Certificate { Subject = "mail", Issued = new DateTime(2024, 1, 5), Issuer = new Issuer { Name = "Root B" } },
+                new Certificate { Subject = "www", Issued = new DateTime(2021, 3, 9) },
+                new Certificate { Subject = "vpn", Issued = new DateTime(2023, 7, 2), Issuer = new Issuer { Name = "Root A" } },
+            };
+            Assert.Equal(new[] { "www", "vpn", "mail" }, certificates.BuildSorts(new[] { Sort("Issued.Year", SortDirection.Ascending) }).Select(c => c.Subject));
+            Assert.Equal(new[] { "www", "vpn", "mail" }, certificates.BuildSorts(new[] { Sort("Issuer.Name", SortDirection.Ascending) }).Select(c => c.Subject));
         }
 
         [Fact]

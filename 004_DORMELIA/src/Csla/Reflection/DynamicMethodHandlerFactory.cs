@@ -27,7 +27,14 @@ namespace Csla.Reflection
       if (!getMethod.IsStatic)
       {
         il.Emit(OpCodes.Ldarg_0);
-        il.EmitCall(OpCodes.Callvirt, getMethod, null);
+        // A getter declared on a value type is called on the address of the unboxed value.
+        if (property.DeclaringType.IsValueType)
+        {
+          il.Emit(OpCodes.Unbox, property.DeclaringType);
+          il.EmitCall(OpCodes.Call, getMethod, null);
+        }
+        else
+          il.EmitCall(OpCodes.Callvirt, getMethod, null);
       }
       else
         il.EmitCall(OpCodes.Call, getMethod, null);

@@ -55,7 +55,8 @@ namespace DORMELIA.WPF.Collections
             var method = propertyMethods[j];
             if (j == 0)
               result = method(item);
-            else
+            // A null segment ends the path, and the key is null.
+            else if (result != null)
               result = method(result);
           }
           return result;

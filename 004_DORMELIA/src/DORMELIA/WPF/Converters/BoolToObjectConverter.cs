@@ -48,6 +48,9 @@ namespace DORMELIA.WPF.Converters
     {
       LoadBoolValues();
       var obj = base.Convert(value, targetType, parameter, culture);
+      // No configured value gives null, which has nothing to clone.
+      if (obj == null)
+        return null;
 
       StringBuilder stringBuilder = new StringBuilder();
       XmlWriter writer = XmlWriter.Create(stringBuilder, new XmlWriterSettings()

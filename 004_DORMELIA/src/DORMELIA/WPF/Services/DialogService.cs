@@ -51,6 +51,7 @@ namespace DORMELIA.WPF.Services
             selectedPath = string.Empty;
             SaveFileDialog dialog = new SaveFileDialog();
             dialog.DefaultExt = defaultExt;
+            dialog.InitialDirectory = defaultPath;
             dialog.Filter = filter;
             bool? dialogResult = dialog.ShowDialog();
             if (dialogResult == true)
