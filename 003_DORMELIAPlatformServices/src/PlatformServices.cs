@@ -388,6 +388,7 @@ namespace DORMELIA.PlatformServices
             }
 
             log.WriteEntry(message, entryType);
+            log.Dispose();
         }
 
         /// <summary>

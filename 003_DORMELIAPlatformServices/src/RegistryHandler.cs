@@ -8,8 +8,8 @@ namespace DORMELIA.PlatformServices
     {
         public static object GetRegistryValue(RegistryHive hive, string subKey, string name)
         {
-            // The base key opened here is not closed by this overload.
-            return GetRegistryValue(OpenRegistryKey(hive), subKey, name);
+            using (RegistryKey baseKey = OpenRegistryKey(hive))
+                return GetRegistryValue(baseKey, subKey, name);
         }
 
         public static object GetRegistryValue(RegistryKey parentKey, string subKey, string name)
@@ -41,16 +41,16 @@ namespace DORMELIA.PlatformServices
 
         public static void SetRegistryValue(RegistryHive hive, string subKey, string name, object value)
         {
-            SetRegistryValue(OpenRegistryKey(hive), subKey, name, value);
+            using (RegistryKey baseKey = OpenRegistryKey(hive))
+                SetRegistryValue(baseKey, subKey, name, value);
         }
 
         public static void SetRegistryValue(RegistryKey parentKey, string subKey, string name, object value)
         {
             // CreateSubKey opens the key if it exists and creates it if not, so writes work on
             // first use.
-            RegistryKey key = parentKey.CreateSubKey(subKey);
-            key.SetValue(name, value);
-            key.Close();
+            using (RegistryKey key = parentKey.CreateSubKey(subKey))
+                key.SetValue(name, value);
         }
 
     }

@@ -38,9 +38,9 @@ namespace DORMELIA.PlatformServices.NLog
                 // values are URL-encoded first.
                 string[] args = parameter.Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
 
-                // A repeated key makes Add throw.
+                // A repeated key keeps its last value.
                 if (args.Length == 2)
-                    this.Add(args[0], System.Web.HttpUtility.UrlDecode(args[1]));
+                    this[args[0]] = System.Web.HttpUtility.UrlDecode(args[1]);
             }
         }
     }
