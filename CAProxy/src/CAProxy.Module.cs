@@ -219,7 +219,7 @@ internal partial class Module1
     internal static unsafe l* SetCertAdminProxy(l* handle, CAProxy.IManagedCertAdminProxy proxy)
     {
         // The handle stays the same and only its target changes, so native code holding the slot
-        // sees the new factory without being updated.
+        // sees the new proxy without being updated.
         GCHandle gcHandle = (GCHandle)new IntPtr(*(long*)handle);
         gcHandle.Target = proxy;
         return handle;
@@ -320,22 +320,19 @@ internal partial class Module1
     /// </summary>
     internal static int GetColumnDataSize(CAProxy.Models.CertTransDbResultColumn column)
     {
-        int num = (int)column.Type;
-        if (num == 1)
+        if (column.Type == 1)
         {
-            int? nullable = column.IntValue;
             // An int column takes 4 bytes and a null one 0; rounding up to a multiple of 4 keeps
             // each column's data 4-byte aligned when the sizes are summed into one buffer.
-            return ((((nullable.HasValue ? 4 : 0) + 3) / 4 * 4));
+            return ((column.IntValue.HasValue ? 4 : 0) + 3) / 4 * 4;
         }
-        if (num == 2)
+        if (column.Type == 2)
         {
-            DateTime? nullable2 = column.DateValue;
             // A date column takes 8 bytes when set and 0 when null; both are already multiples of
             // 4, so the rounding leaves them unchanged.
-            return ((((nullable2.HasValue ? 8 : 0) + 3) / 4 * 4));
+            return ((column.DateValue.HasValue ? 8 : 0) + 3) / 4 * 4;
         }
-        if (num == 3)
+        if (column.Type == 3)
         {
             byte[] binaryValue = column.BinaryValue;
             int length;
@@ -349,28 +346,28 @@ internal partial class Module1
             }
             // Binary data is padded up to the next multiple of 4, for example 5 bytes take 8 and 0
             // bytes or a null array take 0.
-            return (((length + 3) / 4 * 4));
+            return (length + 3) / 4 * 4;
         }
-        if (num == 4)
+        if (column.Type == 4)
         {
             string stringValue = column.StringValue;
-            int length2;
+            int length;
             if (stringValue != null)
             {
                 // Strings are counted as UTF-16 with a terminating null character, so "abc" needs
                 // (3 + 1) * 2 = 8 bytes; an empty string still needs 2 bytes, padded to 4, while a
                 // null string needs none.
-                length2 = (stringValue.Length + 1) * 2;
+                length = (stringValue.Length + 1) * 2;
             }
             else
             {
-                length2 = 0;
+                length = 0;
             }
-            return (((length2 + 3) / 4 * 4));
+            return (length + 3) / 4 * 4;
         }
         // Any type code other than 1 to 4 is rejected rather than sized as zero, so a new column
         // type must be added here before it can be returned.
-        throw new Exception(string.Format("Invalid value '{0}' for Type in column '{1}'", (int)column.Type, column.ColumnIndex));
+        throw new Exception(string.Format("Invalid value '{0}' for Type in column '{1}'", column.Type, column.ColumnIndex));
     }
 
     [SecurityCritical]
@@ -403,10 +400,10 @@ internal partial class Module1
                 // COM exceptions also get their HRESULT in eight hex digits, for example a message
                 // followed by (80004001), because the message alone often does not identify the
                 // failure.
-                System.Runtime.InteropServices.ExternalException ex2 = ex as System.Runtime.InteropServices.COMException;
-                if (ex2 != null)
+                COMException comException = ex as COMException;
+                if (comException != null)
                 {
-                    stringBuilder.AppendLine(string.Format("{0} ({1:X8})", ex2.Message, ex2.ErrorCode));
+                    stringBuilder.AppendLine(string.Format("{0} ({1:X8})", comException.Message, comException.ErrorCode));
                 }
                 else
                 {
@@ -441,10 +438,7 @@ internal partial class Module1
         }
         catch (Exception ex)
         {
-            Common.Logging.LogManager.GetLogger("CAProxy::ServiceWrapper").ErrorFormat("Error in ServiceWorkerThread: {0}", new object[]
-            {
-                DORMELIA.PlatformServices.LogHandler.FlattenException(ex, false)
-            });
+            Common.Logging.LogManager.GetLogger("CAProxy::ServiceWrapper").ErrorFormat("Error in ServiceWorkerThread: {0}", DORMELIA.PlatformServices.LogHandler.FlattenException(ex, false));
         }
         // The server is stopped on every path, including a failed start or a thrown exception.
         StopServiceNative(c2);
@@ -495,7 +489,7 @@ internal partial class Module1
     internal static unsafe int KeepAliveCallback(void* cookie)
     {
         // The callback does no work beyond keeping a value alive and always returns 0.
-        GC.KeepAlive(2147483647);
+        GC.KeepAlive(int.MaxValue);
         return 0;
     }
 
@@ -591,10 +585,10 @@ internal partial class Module1
         // never completed.
         if (nativeInitialized != 0 && Interlocked.Exchange(ref domainUnloadEntered, 1) == 0)
         {
-            int num = Interlocked.Decrement(ref du);
+            int remaining = Interlocked.Decrement(ref du);
             UninitializeModule();
             // The shared cleanup runs only when the last reference counted by du is released.
-            if (num == 0)
+            if (remaining == 0)
             {
                 y();
             }
@@ -608,9 +602,9 @@ internal partial class Module1
     {
         try
         {
-            int num = Interlocked.Decrement(ref du);
+            int remaining = Interlocked.Decrement(ref du);
             UninitializeModule();
-            if (num == 0)
+            if (remaining == 0)
             {
                 y();
             }
@@ -643,10 +637,10 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     internal static unsafe void InitializeLoader(a5* loader)
     {
-        bool flag = false;
+        bool incremented = false;
         // The increment sits in an empty try's finally so it cannot be interrupted by a thread
-        // abort, and the flag records whether it happened so cleanup never decrements a count that
-        // was not raised.
+        // abort, and incremented records whether it happened so cleanup never decrements a
+        // count that was not raised.
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
@@ -660,13 +654,13 @@ internal partial class Module1
             finally
             {
                 Interlocked.Increment(ref du);
-                flag = true;
+                incremented = true;
             }
             d(loader);
         }
         catch (Exception e)
         {
-            if (flag)
+            if (incremented)
             {
                 CleanupOnFailure(loader, e);
             }
@@ -676,7 +670,7 @@ internal partial class Module1
         }
         catch
         {
-            if (flag)
+            if (incremented)
             {
                 CleanupOnFailure(loader, null);
             }
@@ -723,7 +717,7 @@ internal partial class Module1
         // ValueType.
         if (lockHandle != null)
         {
-            return (ValueType)GCHandle.FromIntPtr(new IntPtr(lockHandle));
+            return GCHandle.FromIntPtr(new IntPtr(lockHandle));
         }
         return null;
     }
@@ -766,7 +760,7 @@ internal partial class Module1
     {
         // When the count drops to zero the lock is released, so an extra release without a
         // matching add would take the count below zero.
-        lockCount = lockCount + -1;
+        lockCount = lockCount - 1;
         if (lockCount == 0)
         {
             v();
@@ -793,34 +787,32 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int InitializeExitTable()
     {
-        bool flag = true;
-        int num = 0;
+        int result = 0;
         // Takes a lock reference that is not released here; the table is only set up when the lock
         // exists.
-        if (EnterLock() == flag)
+        if (EnterLock())
         {
             // 256 bytes hold 32 eight-byte function pointers, matching the capacity of 32 stored
             // next; begin and end start equal, meaning the table is empty.
-            IntPtr intPtr = Marshal.AllocHGlobal(256);
+            IntPtr table = Marshal.AllocHGlobal(256);
             // The table pointer is stored encoded, so it must be passed through DecodePointer
             // before use.
-            eh = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            eh = (delegate*<void>*)EncodePointer(table.ToPointer());
             em = eh;
             ei = 32uL;
-            num = 1;
+            result = 1;
         }
-        return num;
+        return result;
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal static unsafe int InitializeAppDomainExitTable()
     {
-        bool flag = true;
-        if (EnterLock() == flag)
+        if (EnterLock())
         {
-            IntPtr intPtr = Marshal.AllocHGlobal(256);
-            exitTableBegin = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            IntPtr table = Marshal.AllocHGlobal(256);
+            exitTableBegin = (delegate*<void>*)EncodePointer(table.ToPointer());
             exitTableEnd = exitTableBegin;
             exitTableSize = 32uL;
         }
