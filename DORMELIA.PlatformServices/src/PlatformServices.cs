@@ -290,7 +290,7 @@ namespace DORMELIA.PlatformServices
                         new Common.Logging.Configuration.NameValueCollection{
                             {"configType", "FILE"},
                             {"showLogName", Boolean.TrueString},
-                            {"showDataTime", Boolean.TrueString},
+                            {"showDateTime", Boolean.TrueString},
                             {"dateTimeFormat", "yyyy/MM/dd HH:mm:ss:fff"},
                             {"configFile", filePath}
                         }
@@ -303,7 +303,7 @@ namespace DORMELIA.PlatformServices
                     CommonLogFactory.Adapter = new TraceLoggerFactoryAdapter(new Common.Logging.Configuration.NameValueCollection{
                         {"level", "All"},
                         {"showLogName", Boolean.TrueString},
-                        {"showDataTime", Boolean.TrueString},
+                        {"showDateTime", Boolean.TrueString},
                         {"dateTimeFormat", "yyyy/MM/dd HH:mm:ss:fff"}
                     });
                 }
