@@ -25,28 +25,28 @@ namespace DORMELIA.WPF.Collections
     {
       add
       {
-        NotifyCollectionChangedEventHandler handler2;
+        NotifyCollectionChangedEventHandler original;
         NotifyCollectionChangedEventHandler collectionChanged = this.collectionChanged;
         // Lock-free subscribe: combining is retried until no other thread has swapped the handler
         // list between the read and the CompareExchange.
         do
         {
-          handler2 = collectionChanged;
-          NotifyCollectionChangedEventHandler handler3 = (NotifyCollectionChangedEventHandler)Delegate.Combine(handler2, value);
-          collectionChanged = System.Threading.Interlocked.CompareExchange<NotifyCollectionChangedEventHandler>(ref this.collectionChanged, handler3, handler2);
-        } while (collectionChanged != handler2);
+          original = collectionChanged;
+          NotifyCollectionChangedEventHandler combined = (NotifyCollectionChangedEventHandler)Delegate.Combine(original, value);
+          collectionChanged = System.Threading.Interlocked.CompareExchange<NotifyCollectionChangedEventHandler>(ref this.collectionChanged, combined, original);
+        } while (collectionChanged != original);
       }
       remove
       {
-        NotifyCollectionChangedEventHandler handler2;
+        NotifyCollectionChangedEventHandler original;
         NotifyCollectionChangedEventHandler collectionChanged = this.collectionChanged;
         // Same retry loop as add, removing instead of combining.
         do
         {
-          handler2 = collectionChanged;
-          NotifyCollectionChangedEventHandler handler3 = (NotifyCollectionChangedEventHandler)Delegate.Remove(handler2, value);
-          collectionChanged = System.Threading.Interlocked.CompareExchange<NotifyCollectionChangedEventHandler>(ref this.collectionChanged, handler3, handler2);
-        } while (collectionChanged != handler2);
+          original = collectionChanged;
+          NotifyCollectionChangedEventHandler remaining = (NotifyCollectionChangedEventHandler)Delegate.Remove(original, value);
+          collectionChanged = System.Threading.Interlocked.CompareExchange<NotifyCollectionChangedEventHandler>(ref this.collectionChanged, remaining, original);
+        } while (collectionChanged != original);
       }
     }
 

@@ -95,7 +95,6 @@ namespace DORMELIA.WPF.Converters
 
     private void LoadBoolValues()
     {
-      bool boolValue = true;
       bool setTrueValue = false, setFalseValue = false, setNullValue = false;
       foreach (var item in BoolValues)
       {
@@ -117,7 +116,7 @@ namespace DORMELIA.WPF.Converters
           FalseValue = item.Value;
           setFalseValue = true;
         }
-        else if (item.BoolValue == boolValue)
+        else if (item.BoolValue == true)
         { // True Value
           if (setTrueValue)
           {
